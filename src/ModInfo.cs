@@ -1,0 +1,7 @@
+namespace DapUp
+{
+    /// <summary>
+    /// a const, so its value is copied into callers at compile time.
+    /// </summary>
+    internal static class ModInfo { public const string Version = "1.5.0"; }
+}
