@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Player = BoneLib.Player;
 
 namespace DapUp
@@ -211,7 +210,7 @@ namespace DapUp
             // Multiplayer registration catches its own failures, so a game without LabFusion still
             // loads the mod.
             DapUpNetwork.Init(LoggerInstance);
-            LoggerInstance.Msg($"DapUp loaded ({_highFiveClips.Count + _dapClips.Count + _fistClips.Count + _perfectClips.Count + _kissClips.Count + _diceClips.Count + _waterClips.Count + _trumpetClips.Count + _sniperClips.Count + _romanceClips.Count + _sixClips.Count} sounds). Go give somebody a high five.");
+            LoggerInstance.Msg($"DapUp loaded ({_highFiveClips.Count + _dapClips.Count + _fistClips.Count + _perfectClips.Count + _kissClips.Count + _diceClips.Count + _waterClips.Count + _boomClips.Count + _trumpetClips.Count + _sniperClips.Count + _romanceClips.Count + _sixClips.Count} sounds). Go give somebody a high five.");
         }
 
         /// <summary>
@@ -1423,9 +1422,9 @@ namespace DapUp
             if (_debug.Value && dist < 0.25f && Time.unscaledTime >= _nextDebugLog)
             {
                 _nextDebugLog = Time.unscaledTime + 0.25f;
-                float dot = Vector3.Dot(mine.forward, theirs.forward);
+                float facing = Vector3.Dot(mine.forward, theirs.forward);
                 float handAboveHead = mine.position.y - localRig.physicsRig.m_head.position.y;
-                LoggerInstance.Msg($"[debug] dist={dist:F2} closing={closing:F2} facing={dot:F2} handAboveHead={handAboveHead:F2}");
+                LoggerInstance.Msg($"[debug] dist={dist:F2} closing={closing:F2} facing={facing:F2} handAboveHead={handAboveHead:F2}");
             }
 
             // Track how fast this pair has been approaching while they are close, so a true high five

@@ -56,7 +56,7 @@ namespace DapUp
         }
 
         // every hit goes out here.
-        public static void BroadcastHit(Vector3 position, byte kind, byte power, bool perfect, byte combo)
+        public static void BroadcastHit(Vector3 position, byte kind, byte power, bool perfect = false, byte combo = 1)
         {
             // before init or without Fusion this returns without touching any Fusion type.
             if (!_available) return;
@@ -92,7 +92,7 @@ namespace DapUp
         }
     }
 
-    public class DapUpFusionModule : Module
+    public class DapUpFusionModule : LabFusion.SDK.Modules.Module
     {
         public override string Name => "DapUp";
         public override string Author => "DapUp";

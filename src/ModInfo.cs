@@ -1,3 +1,8 @@
+using DapUp;
+using MelonLoader;
+
+[assembly: MelonInfo(typeof(DapUpMod), "DapUp", ModInfo.Version, "DapUp")]
+
 namespace DapUp
 {
     /// <summary>
