@@ -107,6 +107,36 @@ namespace DapUp.Tests
             Move(frames, (MyRight, new Vector3(0.2f, height, 0.34f)), (TheirLeft, new Vector3(0.2f, height, 0.46f)));
         }
 
+        /// <summary>
+        /// My right hand and their left swing past each other along z, 2 m/s each, with this
+        /// closest gap between them, and part.
+        /// </summary>
+        public void PassBy(float gap)
+        {
+            MyRight.position = new Vector3(0.075f + gap, 1.3f, 0.1f);
+            TheirLeft.position = new Vector3(0.075f, 1.3f, 0.7f);
+            Frames(1);
+            Move(27, (MyRight, new Vector3(0.075f + gap, 1.3f, 0.7f)), (TheirLeft, new Vector3(0.075f, 1.3f, 0.1f)));
+        }
+
+        /// <summary>My right fist, in front below the head, strokes up and down 10 cm at about 1 m/s.</summary>
+        public void Shake(int strokes)
+        {
+            Curl(Me, 0f);
+            MyRight.position = new Vector3(0.15f, 1.3f, 0.35f);
+            Frames(1);
+            Curl(Me, 1f);
+            for (int i = 0; i < strokes; i++) Move(9, (MyRight, MyRight.position + Vector3.up * (i % 2 == 0 ? 0.1f : -0.1f)));
+        }
+
+        /// <summary>A flick of the fist to this point, then the hand opens.</summary>
+        public void Release(Vector3 at)
+        {
+            Move(5, (MyRight, at));
+            Curl(Me, 0f);
+            Frames(1);
+        }
+
         /// <summary>Clip names of the sounds playing now.</summary>
         public List<string> Sounds() => UnityEngine.Object.FindObjectsOfType<AudioSource>().ToArray().Where(a => a.isPlaying).Select(a => a.clip.name).ToList();
 
