@@ -28,12 +28,12 @@ namespace DapUp.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "dapup-tests-" + Guid.NewGuid().ToString("N"));
         public RigManager Me, Other;
 
-        /// <param name="prefs">lines written under [DapUp] before the mod loads</param>
+        /// <param name="prefs">lines written under [DapUp], after the migrated defaults, before the mod loads</param>
         public Session(string prefs = null, bool other = true, int seed = 1, bool load = true)
         {
             Directory.CreateDirectory(Path.Combine(Dir, "UserData"));
             Directory.SetCurrentDirectory(Dir);
-            if (prefs != null) File.WriteAllText(PrefsFile, "[DapUp]\nPrefsVersion = 4\n" + prefs + "\n");
+            if (prefs != null) File.WriteAllText(PrefsFile, "[DapUp]\nPrefsVersion = 4\nTouchRangeCm = 16\nMinSwingSpeedTenths = 15\n" + prefs + "\n");
             Console.SetOut(_log);
             Loader.Reset();
             NetworkInfo.HasServer = false;
