@@ -589,13 +589,10 @@ namespace UnityEngine
 
     public static class Physics
     {
-        static List<Collider> Colliders()
+        static IEnumerable<Collider> Colliders()
         {
-            List<Collider> all = new List<Collider>();
-            foreach (GameObject go in GameObject.Live)
-                foreach (Component c in go.Components)
-                    if (c is Collider col) all.Add(col);
-            return all;
+            Il2CppArrayBase<Collider> all = Object.FindObjectsOfType<Collider>();
+            for (int i = 0; i < all.Length; i++) yield return all[i];
         }
 
         public static Il2CppArrayBase<Collider> OverlapSphere(Vector3 position, float radius)
