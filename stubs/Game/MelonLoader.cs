@@ -71,15 +71,20 @@ namespace MelonLoader
     {
         readonly string _id;
         readonly List<(string id, Func<object> value)> _entries = new List<(string, Func<object>)>();
+        /// <summary>This category's table as the file held it when the category was created.</summary>
+        readonly TomlTable _saved;
 
-        internal MelonPreferences_Category(string identifier) { _id = identifier; }
+        internal MelonPreferences_Category(string identifier)
+        {
+            _id = identifier;
+            _saved = MelonPreferences.ReadFile().TryGetValue(identifier, out TomlValue table) ? table as TomlTable : null;
+        }
 
         /// <summary>A value already in the file comes back here.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value)
         {
             MelonPreferences_Entry<T> entry = new MelonPreferences_Entry<T> { Value = default_value };
-            TomlDocument doc = MelonPreferences.ReadFile();
-            if (doc.TryGetValue(_id, out TomlValue table) && table is TomlTable t && t.TryGetValue(identifier, out TomlValue saved))
+            if (_saved != null && _saved.TryGetValue(identifier, out TomlValue saved))
             {
                 object raw = saved is TomlBoolean b ? b.Value : saved is TomlLong l ? l.Value : saved is TomlDouble d ? (object)d.Value : saved.StringValue;
                 try { entry.Value = (T)Convert.ChangeType(raw, typeof(T), CultureInfo.InvariantCulture); }
