@@ -77,11 +77,11 @@ namespace DapUp.Tests
         public void Job04_FistBumpNeedsClosedHands()
         {
             using Session s = new Session();
-            s.Meet(height: 1.2f, sameWay: true);
+            s.Meet(height: 1.2f, theirYaw: 0f);
             Assert.Equal(0, s.Count("BUMP"));
             Session.Curl(s.Me, 1f);
             Session.Curl(s.Other, 1f);
-            s.Meet(height: 1.2f, sameWay: true);
+            s.Meet(height: 1.2f, theirYaw: 0f);
             Assert.Matches(@"\] FIST BUMP! \(power \d+%, combo x1\)", s.Log);
             Assert.Contains(s.Sounds(), n => n.StartsWith("DapUp_fist"));
         }

@@ -16,11 +16,7 @@ namespace DapUp.Tests
             using Session s = new Session();
             Session.Curl(s.Me, 1f);
             Session.Curl(s.Other, 1f);
-            s.MyRight.position = new Vector3(0.2f, 1.6f, 0.1f);
-            s.TheirLeft.position = new Vector3(0.2f, 1.6f, 0.7f);
-            s.TheirLeft.rotation = Quaternion.Euler(0f, 90f, 0f);
-            s.Frames(1);
-            s.Move(15, (s.MyRight, new Vector3(0.2f, 1.6f, 0.34f)), (s.TheirLeft, new Vector3(0.2f, 1.6f, 0.46f)));
+            s.Meet(theirYaw: 90f);
             Assert.DoesNotContain("!", s.Log);
         }
 
@@ -29,12 +25,12 @@ namespace DapUp.Tests
         {
             using Session s = new Session();
             Session.Curl(s.Me, 1f);
-            s.Meet(height: 1.2f, sameWay: true);
+            s.Meet(height: 1.2f, theirYaw: 0f);
             Assert.Equal(0, s.Count("BUMP"));
 
             // Both closed, but closing at about 1.66 m/s: enough for a high five, not a fist bump.
             Session.Curl(s.Other, 1f);
-            s.Meet(height: 1.2f, sameWay: true, frames: 26);
+            s.Meet(height: 1.2f, theirYaw: 0f, frames: 26);
             Assert.Equal(0, s.Count("BUMP"));
             s.Meet(frames: 26);
             Assert.Equal(1, s.Count("HIGH FIVE!"));
@@ -174,7 +170,7 @@ namespace DapUp.Tests
             // Two shakes, a pause of a second, two more: the count started again.
             s.Shake(3);
             s.Run(1f);
-            for (int i = 0; i < 2; i++) s.Move(9, (s.MyRight, s.MyRight.position + Vector3.up * (i % 2 == 0 ? 0.1f : -0.1f)));
+            s.Strokes(2);
             s.Release(new Vector3(0.15f, 1.35f, 0.6f));
             Assert.Empty(s.Sounds());
 

@@ -95,14 +95,14 @@ namespace DapUp.Tests
 
         /// <summary>
         /// My right hand and the other player's left hand, at this height, meet between us from
-        /// 0.6 m apart, each at about 1.45 m/s. Their palm faces mine unless sameWay.
+        /// 0.6 m apart, each at about 1.45 m/s. Their palm is turned by theirYaw: 180 faces mine, 0 points the same way.
         /// </summary>
-        public void Meet(float height = 1.6f, bool sameWay = false, int frames = 15)
+        public void Meet(float height = 1.6f, float theirYaw = 180f, int frames = 15)
         {
             MyRight.position = new Vector3(0.2f, height, 0.1f);
             MyRight.rotation = Quaternion.identity;
             TheirLeft.position = new Vector3(0.2f, height, 0.7f);
-            TheirLeft.rotation = sameWay ? Quaternion.identity : Quaternion.Euler(0f, 180f, 0f);
+            TheirLeft.rotation = Quaternion.Euler(0f, theirYaw, 0f);
             Frames(1);
             Move(frames, (MyRight, new Vector3(0.2f, height, 0.34f)), (TheirLeft, new Vector3(0.2f, height, 0.46f)));
         }
@@ -126,7 +126,13 @@ namespace DapUp.Tests
             MyRight.position = new Vector3(0.15f, 1.3f, 0.35f);
             Frames(1);
             Curl(Me, 1f);
-            for (int i = 0; i < strokes; i++) Move(9, (MyRight, MyRight.position + Vector3.up * (i % 2 == 0 ? 0.1f : -0.1f)));
+            Strokes(strokes);
+        }
+
+        /// <summary>Strokes of the right hand, up first, then down, 10 cm at about 1 m/s.</summary>
+        public void Strokes(int count)
+        {
+            for (int i = 0; i < count; i++) Move(9, (MyRight, MyRight.position + Vector3.up * (i % 2 == 0 ? 0.1f : -0.1f)));
         }
 
         /// <summary>A flick of the fist to this point, then the hand opens.</summary>
