@@ -519,7 +519,11 @@ namespace DapUp
         /// </summary>
         void RemoveDummy()
         {
-            if (_dummy != null) UnityEngine.Object.Destroy(_dummy);
+            if (_dummy != null)
+            {
+                foreach (MeshRenderer r in _dummy.GetComponentsInChildren<MeshRenderer>()) UnityEngine.Object.Destroy(r.sharedMaterial);
+                UnityEngine.Object.Destroy(_dummy);
+            }
             _dummy = null; _dHandOut = null; _dHandSide = null; _dProp = null; _dLolly = null;
         }
 
@@ -1816,7 +1820,7 @@ namespace DapUp
             src.maxDistance = 25f;
             src.pitch = UnityEngine.Random.Range(0.94f, 1.06f) * pitchMult;
             src.Play();
-            UnityEngine.Object.Destroy(go, clip.length + 0.3f);
+            UnityEngine.Object.Destroy(go, clip.length / src.pitch + 0.3f);
         }
 
         #region Effects

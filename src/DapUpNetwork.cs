@@ -96,7 +96,7 @@ namespace DapUp
     {
         public override string Name => "DapUp";
         public override string Author => "DapUp";
-        public override Version Version => new Version(1, 4, 0);
+        public override Version Version => new Version(ModInfo.Version);
         protected override void OnModuleRegistered() => ModuleMessageManager.RegisterHandler<DapUpHitMessage>();
     }
 

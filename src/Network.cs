@@ -18,8 +18,12 @@ namespace DapUp
         {
             try
             {
-                LabFusion.SDK.Modules.Modules.Register(LabFusion.SDK.Modules.ModuleType.ExternalAddon);
-                NetworkMessage.AddTypeHandler(typeof(DapUpMessage));
+                // Called through a delegate, so LabFusion's types are resolved inside the try.
+                ((Action)(() =>
+                {
+                    LabFusion.SDK.Modules.Modules.Register(LabFusion.SDK.Modules.ModuleType.ExternalAddon);
+                    NetworkMessage.AddTypeHandler(typeof(DapUpMessage));
+                }))();
                 logger.Msg("DapUp multiplayer sync ready.");
             }
             catch (Exception e)

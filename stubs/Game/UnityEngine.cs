@@ -348,6 +348,15 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>Itself first, then its children, depth first.</summary>
+        public T[] GetComponentsInChildren<T>() where T : Component
+        {
+            List<T> found = new List<T>();
+            foreach (Component c in Components) if (c is T t) found.Add(t);
+            foreach (Transform child in transform.Children) found.AddRange(child.gameObject.GetComponentsInChildren<T>());
+            return found.ToArray();
+        }
+
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject go = new GameObject(type.ToString());
@@ -520,6 +529,7 @@ namespace UnityEngine
     public class MeshRenderer : Component
     {
         public Material material { get; set; }
+        public Material sharedMaterial { get => material; set => material = value; }
     }
 
     public class AudioClip : Object
