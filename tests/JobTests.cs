@@ -268,9 +268,9 @@ namespace DapUp.Tests
             // Another player's dap over there plays here, once.
             byte[] dap = NetSerializer.Write(new DapUpHitData { position = new Vector3(3f, 1f, 3f), kind = 1, power = 200, combo = 1 });
             ModuleMessageManager.Receive(typeof(DapUpHitMessage), dap);
-            Assert.Single(UnityEngine.Object.FindObjectsOfType<AudioSource>().ToArray(), a => a.transform.position.x == 3f && a.clip.name.StartsWith("DapUp_dap"));
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.transform.position.x == 3f && a.clip.name.StartsWith("DapUp_dap"));
             ModuleMessageManager.Receive(typeof(DapUpHitMessage), dap);
-            Assert.Single(UnityEngine.Object.FindObjectsOfType<AudioSource>().ToArray(), a => a.transform.position.x == 3f);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.transform.position.x == 3f);
 
             // Sync off: nothing sent, nothing received.
             s.Menu("Features").Find("Multiplayer Sync").Press();
@@ -279,7 +279,7 @@ namespace DapUp.Tests
             s.Meet();
             Assert.Empty(MessageRelay.Sent);
             ModuleMessageManager.Receive(typeof(DapUpHitMessage), dap);
-            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<AudioSource>().ToArray(), a => a.transform.position.x == 3f);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.transform.position.x == 3f);
         }
 
         [Fact]

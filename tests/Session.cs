@@ -144,12 +144,12 @@ namespace DapUp.Tests
         }
 
         /// <summary>Clip names of the sounds playing now.</summary>
-        public List<string> Sounds() => UnityEngine.Object.FindObjectsOfType<AudioSource>().ToArray().Where(a => a.isPlaying).Select(a => a.clip.name).ToList();
+        public List<string> Sounds() => UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying).Select(a => a.clip.name).ToList();
 
         /// <summary>The effect pieces alive now.</summary>
         public List<Transform> Pieces() => Named("DapUpFx");
 
-        public static List<Transform> Named(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().ToArray().Where(t => t.gameObject.name == name).ToList();
+        public static List<Transform> Named(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.name == name).ToList();
 
         public void Dispose()
         {
@@ -158,10 +158,5 @@ namespace DapUp.Tests
             Directory.SetCurrentDirectory(_home);
             Directory.Delete(Dir, true);
         }
-    }
-
-    static class ArrayExtensions
-    {
-        public static T[] ToArray<T>(this Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> a) => Enumerable.Range(0, a.Length).Select(i => a[i]).ToArray();
     }
 }

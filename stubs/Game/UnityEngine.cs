@@ -17,12 +17,14 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppArrayBase<T>
+    public class Il2CppArrayBase<T> : IEnumerable<T>
     {
         readonly T[] _items;
         internal Il2CppArrayBase(T[] items) { _items = items; }
         public int Length => _items.Length;
         public T this[int index] => _items[index];
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 
@@ -599,16 +601,10 @@ namespace UnityEngine
 
     public static class Physics
     {
-        static IEnumerable<Collider> Colliders()
-        {
-            Il2CppArrayBase<Collider> all = Object.FindObjectsOfType<Collider>();
-            for (int i = 0; i < all.Length; i++) yield return all[i];
-        }
-
         public static Il2CppArrayBase<Collider> OverlapSphere(Vector3 position, float radius)
         {
             List<Collider> hits = new List<Collider>();
-            foreach (Collider c in Colliders())
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 c.Box(out Vector3 min, out Vector3 max);
                 Vector3 closest = new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
@@ -625,7 +621,7 @@ namespace UnityEngine
             bool any = false;
             Vector3 dir = direction.normalized;
             float[] o = { origin.x, origin.y, origin.z }, d = { dir.x, dir.y, dir.z };
-            foreach (Collider c in Colliders())
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 c.Box(out Vector3 bmin, out Vector3 bmax);
                 float[] lo = { bmin.x, bmin.y, bmin.z }, hi = { bmax.x, bmax.y, bmax.z };
