@@ -74,6 +74,7 @@ namespace DapUp.Tests
             using Session s = new Session("PerfectTiming = false");
             // Closing at 4.32 m/s: (4.32 - 1.5) / (5 - 1.5) is 81 %.
             s.Meet(frames: 10);
+            Assert.Contains("(power 81%", s.Log);
             s.Menu("Feel").Find("Swing Speed Scaling").Press();
             s.Run(1f);
             s.Meet(frames: 10);
