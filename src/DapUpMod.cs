@@ -852,11 +852,11 @@ namespace DapUp
         {
             Color k = new Color(1f, 0.22f, 0.4f);
             Add(KLips, pos, 2.2f, 0.2f, k, 0f, 3f, dir, 1f, 0f, UnityEngine.Random.Range(0f, 6.28f), 0.05f); // lips
-            Add(1, pos, 0.3f, 0.3f, new Color(1f, 0.5f, 0.7f), 0f, 0f, default, 0.5f);
+            Add(KFlash, pos, 0.3f, 0.3f, new Color(1f, 0.5f, 0.7f), 0f, 0f, default, 0.5f);
             for (int i = 0, n = N(7f); i < n; i++)
             {
                 Color c = Color.HSVToRGB(UnityEngine.Random.Range(0.93f, 1f), UnityEngine.Random.Range(0.55f, 0.9f), 1f);
-                Add(6, pos + UnityEngine.Random.insideUnitSphere * 0.08f, UnityEngine.Random.Range(1.4f, 2f), UnityEngine.Random.Range(0.045f, 0.075f), c, 0f, UnityEngine.Random.Range(1.6f, 2.8f), (dir + UnityEngine.Random.insideUnitSphere * 0.12f).normalized, 1f, 0f, UnityEngine.Random.Range(0f, 6.28f), UnityEngine.Random.Range(0.04f, 0.09f), UnityEngine.Random.Range(0f, 0.5f));
+                Add(KHeart, pos + UnityEngine.Random.insideUnitSphere * 0.08f, UnityEngine.Random.Range(1.4f, 2f), UnityEngine.Random.Range(0.045f, 0.075f), c, 0f, UnityEngine.Random.Range(1.6f, 2.8f), (dir + UnityEngine.Random.insideUnitSphere * 0.12f).normalized, 1f, 0f, UnityEngine.Random.Range(0f, 6.28f), UnityEngine.Random.Range(0.04f, 0.09f), UnityEngine.Random.Range(0f, 0.5f));
             }
         }
 
@@ -995,15 +995,15 @@ namespace DapUp
             {
                 Vector3 d = (dir + UnityEngine.Random.insideUnitSphere * 0.3f).normalized;
                 Add(KFlash, pos, UnityEngine.Random.Range(0.4f, 0.7f), UnityEngine.Random.Range(0.1f, 0.2f), frosty, 0f, 0f, default, 0.18f, 0f, 0f, 0f, UnityEngine.Random.Range(0f, 0.15f));
-                Add(7, pos, UnityEngine.Random.Range(0.5f, 0.8f), UnityEngine.Random.Range(0.02f, 0.04f), frosty, 0f, UnityEngine.Random.Range(0.6f, 1.6f), d, 1f, 0.8f);
+                Add(KDrop, pos, UnityEngine.Random.Range(0.5f, 0.8f), UnityEngine.Random.Range(0.02f, 0.04f), frosty, 0f, UnityEngine.Random.Range(0.6f, 1.6f), d, 1f, 0.8f);
             }
             for (int i = 0; i < N(90f); i++)
             {
-                Add(7, pos, UnityEngine.Random.Range(0.55f, 0.9f), UnityEngine.Random.Range(0.03f, 0.055f), UnityEngine.Random.value < 0.3f ? frosty : wet, 0f,
+                Add(KDrop, pos, UnityEngine.Random.Range(0.55f, 0.9f), UnityEngine.Random.Range(0.03f, 0.055f), UnityEngine.Random.value < 0.3f ? frosty : wet, 0f,
                     UnityEngine.Random.Range(1.2f, 2.6f), (dir + UnityEngine.Random.insideUnitSphere * 0.18f).normalized, 1f, UnityEngine.Random.Range(0.7f, 1.3f), 0f, 0f, UnityEngine.Random.Range(0f, 0.18f));
             }
             for (int i = 0; i < N(30f); i++) // streaks along the stream
-                Add(2, pos, UnityEngine.Random.Range(0.4f, 0.6f), UnityEngine.Random.Range(0.1f, 0.2f), frosty, 0.012f, UnityEngine.Random.Range(1f, 2f), (dir + UnityEngine.Random.insideUnitSphere * 0.12f).normalized, 1f, UnityEngine.Random.Range(0.5f, 1f), 0f, 0f, UnityEngine.Random.Range(0f, 0.12f));
+                Add(KStreak, pos, UnityEngine.Random.Range(0.4f, 0.6f), UnityEngine.Random.Range(0.1f, 0.2f), frosty, 0.012f, UnityEngine.Random.Range(1f, 2f), (dir + UnityEngine.Random.insideUnitSphere * 0.12f).normalized, 1f, UnityEngine.Random.Range(0.5f, 1f), 0f, 0f, UnityEngine.Random.Range(0f, 0.12f));
         }
 
         // Two dice thrown from the hand.
@@ -1014,9 +1014,9 @@ namespace DapUp
             for (int i = 0; i < 2; i++) // two dice
             {
                 Vector3 force = (dir + UnityEngine.Random.insideUnitSphere * 0.25f).normalized * UnityEngine.Random.Range(2.5f, 4f) + Vector3.up * UnityEngine.Random.Range(0.4f, 1.2f);
-                Add(8, pos, 4.2f, UnityEngine.Random.Range(0.08f, 0.11f), Color.white, 0f, 0f, default, 1f, 0f, UnityEngine.Random.Range(0f, 360f), UnityEngine.Random.Range(-720f, 720f), UnityEngine.Random.Range(0f, 0.12f), vel: force);
+                Add(KDie, pos, 4.2f, UnityEngine.Random.Range(0.08f, 0.11f), Color.white, 0f, 0f, default, 1f, 0f, UnityEngine.Random.Range(0f, 360f), UnityEngine.Random.Range(-720f, 720f), UnityEngine.Random.Range(0f, 0.12f), vel: force);
             }
-            Add(1, pos, 0.15f, 0.2f, Color.white, 0f, 0f, default, 0.4f, 0f, 0f, 0f, 0f); // clink
+            Add(KFlash, pos, 0.15f, 0.2f, Color.white, 0f, 0f, default, 0.4f, 0f, 0f, 0f, 0f); // clink
         }
 
         // How far the middle, ring and little fingers are curled, 0 to 1.
@@ -1138,11 +1138,11 @@ namespace DapUp
             Vector3 p = pos + Vector3.up * 0.1f;
             Color red = new Color(1f, 0.15f, 0.1f);
 
-            Add(1, p, 0.25f, 2.2f, Color.white, 0f, 0f, default, 0.8f);
-            Add(1, p, 0.5f, 1.4f, red, 0f, 0f, default, 0.6f);
-            Add(0, p, 0.5f, 2.0f, red, 0f, 0f, default, 0.9f);
+            Add(KFlash, p, 0.25f, 2.2f, Color.white, 0f, 0f, default, 0.8f);
+            Add(KFlash, p, 0.5f, 1.4f, red, 0f, 0f, default, 0.6f);
+            Add(KRing, p, 0.5f, 2.0f, red, 0f, 0f, default, 0.9f);
             for (int i = 0; i < 3; i++)
-                Add(2, p - right * 3f + Vector3.up * (i * 0.01f), 0.22f, 2.5f, i == 0 ? Color.white : red, i == 0 ? 0.035f : 0.02f, 6f, right);
+                Add(KStreak, p - right * 3f + Vector3.up * (i * 0.01f), 0.22f, 2.5f, i == 0 ? Color.white : red, i == 0 ? 0.035f : 0.02f, 6f, right);
 
             AddSparks(p, N(30f), 1.6f, red, 0.6f);
             AddRays(p, N(16f), 1.2f, 0.02f, red, 0.35f);
@@ -1280,14 +1280,14 @@ namespace DapUp
         {
             Color gold = new Color(1f, 0.85f, 0.3f);
             Vector3 six = pos - right * 0.22f, seven = pos + right * 0.22f;
-            Add(1, pos, 0.3f, 0.7f, gold, 0f, 0f, default, 0.4f); // flash under both hands
+            Add(KFlash, pos, 0.3f, 0.7f, gold, 0f, 0f, default, 0.4f); // flash under both hands
             for (int h = 0; h < 2; h++)
             {
                 Vector3 at = h == 0 ? six : seven;
-                Add(1, at, 0.3f, 0.35f, gold, 0f, 0f, default, 0.5f);
-                Add(0, at, 0.4f, 0.6f, gold, 0f, 0f, default, 0.8f);
+                Add(KFlash, at, 0.3f, 0.35f, gold, 0f, 0f, default, 0.5f);
+                Add(KRing, at, 0.4f, 0.6f, gold, 0f, 0f, default, 0.8f);
                 for (int i = 0; i < N(6f); i++)
-                    Add(4, at, UnityEngine.Random.Range(0.4f, 0.7f), UnityEngine.Random.Range(0.07f, 0.13f), Color.HSVToRGB(UnityEngine.Random.value, 0.7f, 1f), 0f, UnityEngine.Random.Range(0.15f, 0.4f), UnityEngine.Random.onUnitSphere, 1f, 0f, UnityEngine.Random.Range(0f, 90f), UnityEngine.Random.Range(-140f, 140f), 0f);
+                    Add(KStar, at, UnityEngine.Random.Range(0.4f, 0.7f), UnityEngine.Random.Range(0.07f, 0.13f), Color.HSVToRGB(UnityEngine.Random.value, 0.7f, 1f), 0f, UnityEngine.Random.Range(0.15f, 0.4f), UnityEngine.Random.onUnitSphere, 1f, 0f, UnityEngine.Random.Range(0f, 90f), UnityEngine.Random.Range(-140f, 140f), 0f);
             }
             AddText("6", six + Vector3.up * 0.18f, 0.18f, gold, 1.5f);
             AddText("7", seven + Vector3.up * 0.18f, 0.18f, gold, 1.5f);
@@ -1532,7 +1532,7 @@ namespace DapUp
             LoggerInstance.Msg($"{word}{(perfect ? " PERFECT!" : "")} (power {power * 100f:F0}%, combo x{combo})");
             Haptic(rig, left, power);
             DoHitFx(pos, kind, power, perfect, combo);
-            if (_glowOn.Value && _vfxOn.Value) Add(1, pos, 0.45f, 0.3f, KindColor(kind), 0f, 0f, default, 0.6f, follow: hand);
+            if (_glowOn.Value && _vfxOn.Value) Add(KFlash, pos, 0.45f, 0.3f, KindColor(kind), 0f, 0f, default, 0.6f, follow: hand);
             if (_pushOn.Value) ShockwavePush(pos, power);
             if (_hitStopOn.Value && power > 0.8f) StartHitStop();
             RememberHit(pos);
@@ -1826,7 +1826,7 @@ namespace DapUp
         #region Effects
 
         /// <summary>
-        /// Particle kinds. Some code uses the raw numbers 6, 7 and 9 for heart, drop and lips.
+        /// Particle kinds.
         /// </summary>
         const int KRing = 0, KFlash = 1, KStreak = 2, KRay = 3, KStar = 4, KText = 5, KHeart = 6, KDrop = 7, KDie = 8, KLips = 9;
 
@@ -2438,7 +2438,7 @@ namespace DapUp
                     float v = (1f - raw) * (1f - raw);
                     f.mat.color = new Color(f.col.r, f.col.g, f.col.b, v * f.peak);
                 }
-                else if (f.kind == 7)
+                else if (f.kind == KDrop)
                 {
                     t.position = f.pos + f.dir * (f.dist * pb) + Vector3.down * (f.gravity * raw * raw);
                     t.rotation = face;
@@ -2499,7 +2499,7 @@ namespace DapUp
                     float v = raw < 0.88f ? 1f : (1f - raw) / 0.12f;
                     f.mat.color = new Color(f.col.r, f.col.g, f.col.b, v * f.peak);
                 }
-                else if (f.kind == 9)
+                else if (f.kind == KLips)
                 {
                     Vector3 right = face * Vector3.right;
                     t.position = f.pos + f.dir * (f.dist * pb) + Vector3.up * (0.1f * pb + Mathf.Sin(raw * 9f) * 0.03f) + right * (Mathf.Sin(f.angle + raw * 6f) * 0.03f);
@@ -2510,7 +2510,7 @@ namespace DapUp
                     float v = raw < 0.75f ? 1f : (1f - raw) / 0.25f;
                     f.mat.color = new Color(f.col.r, f.col.g, f.col.b, v * f.peak);
                 }
-                else if (f.kind == 6)
+                else if (f.kind == KHeart)
                 {
                     Vector3 right = face * Vector3.right;
                     Vector3 along = f.dir != default ? f.dir * (f.dist * pb) + Vector3.up * (0.12f * pb) : Vector3.up * (f.dist * pb);
