@@ -865,7 +865,7 @@ namespace DapUp
         {
             float speed = vel.magnitude;
             float curl = GripCurl(hand);
-            bool fist = curl >= 0.55f;
+            bool fist = curl >= FistCurlMin;
             // The peak forward speed falls by 12 m/s every second. Example: a 2 m/s flick is still
             // above the 1 m/s needed to throw after about 0.08 s.
             _rollFwd[i] = Mathf.Max(Vector3.Dot(vel, cam.transform.forward), _rollFwd[i] - 12f * Time.deltaTime);
@@ -1328,7 +1328,7 @@ namespace DapUp
             _clapPeak = 0f;
             // Power runs from 0 at 0.25 m/s to 1 at 2.75 m/s. Example: 1.5 m/s gives 1.25 / 2.5 =
             // 0.5. With speed scaling off, power is always 0.5.
-            float power = _speedScale.Value ? Mathf.Clamp01((speed - 0.25f) / (2.75f - 0.25f)) : 0.5f;
+            float power = _speedScale.Value ? Mathf.Clamp01((speed - ClapMinSpeed) / (2.75f - ClapMinSpeed)) : 0.5f;
             Vector3 mid = (l.position + r.position) * 0.5f;
             if (_debug.Value) LoggerInstance.Msg($"[debug] CLAP power {power * 100f:F0}%");
             // Both controllers buzz at 60 % of the clap power.
