@@ -841,10 +841,8 @@ namespace DapUp
             PlayFrom(hand.position, _kissClips, 0.7f, 1.12f);
             if (_vfxOn.Value) SpawnBlownKiss(hand.position, fwd);
             RememberHit(hand.position);
-            float ang = Mathf.Repeat(Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg, 360f);
-            // The yaw is worked out the same way as in YawByte. Example: facing +x is 90°, which
-            // gives round(63.75) = 64.
-            if (_syncOn.Value) DapUpNetwork.BroadcastHit(hand.position, KindBlow, (byte)Mathf.Clamp(Mathf.RoundToInt(ang / 360f * 255f), 0, 255), false, 1);
+            // Example: facing +x is 90°, which gives the yaw byte round(63.75) = 64.
+            if (_syncOn.Value) DapUpNetwork.BroadcastHit(hand.position, KindBlow, YawByte(fwd), false, 1);
         }
 
         // A pair of lips drifting away, followed by a stream of hearts.
