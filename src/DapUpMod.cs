@@ -80,7 +80,7 @@ namespace DapUp
         /// uses DummyId here.
         /// </summary>
         readonly Dictionary<(int, bool), Vector3> _prevRemote = new Dictionary<(int, bool), Vector3>();
-        Il2CppSLZ.Marrow.RigManager _lastLocalRig;
+        RigManager _lastLocalRig;
         /// <summary>
         /// Refreshed every half second in Detect. It can hold destroyed rigs in between, so every
         /// use checks for null.
@@ -1395,7 +1395,7 @@ namespace DapUp
         /// </summary>
         Vector3 RemoteVelocity(int playerId, bool left, Vector3 pos)
         {
-            (int, bool) key = new ValueTuple<int, bool>(playerId, left);
+            (int, bool) key = (playerId, left);
             Vector3 vel = Vector3.zero;
             if (_prevRemote.TryGetValue(key, out Vector3 prev))
                 vel = (pos - prev) / Mathf.Max(Time.deltaTime, 0.0001f);
@@ -1588,7 +1588,7 @@ namespace DapUp
             if (!_enabled.Value || !_syncOn.Value) return;
             // Dummy messages are accepted at most once a second. The yaw byte is turned back into
             // a facing, and the mode is clamped to 0..3.
-            if (kind == KindDummy) { if (Time.time - _lastDummyMsg < 1f) return; _lastDummyMsg = Time.time; if (_vfxOn.Value) SpawnDummyAt(pos, Quaternion.Euler(0f, power * 360f, 0f) * Vector3.forward, Mathf.Clamp((int)combo, 0, 3)); return; }
+            if (kind == KindDummy) { if (Time.time - _lastDummyMsg < 1f) return; _lastDummyMsg = Time.time; if (_vfxOn.Value) SpawnDummyAt(pos, Quaternion.Euler(0f, power * 360f, 0f) * Vector3.forward, Mathf.Clamp(combo, 0, 3)); return; }
             if (kind == KindDummyOff) { RemoveDummy(); return; }
             // Drops hits within 1 m and 0.9 s of one already shown here, so the sender's own echo
             // or a hit both players caught does not play twice. Bad daps skip this check because
@@ -1596,7 +1596,7 @@ namespace DapUp
             if (kind != KindBad && IsDuplicate(pos)) return;
             RememberHit(pos);
             // Unknown kinds above KindSix are clamped to it.
-            DoHitFx(pos, Mathf.Clamp((int)kind, 0, KindSix), Mathf.Clamp01(power), perfect, combo);
+            DoHitFx(pos, Mathf.Clamp(kind, 0, KindSix), Mathf.Clamp01(power), perfect, combo);
         }
 
         readonly List<(float time, Vector3 pos)> _recentHits = new List<(float, Vector3)>();
@@ -1950,11 +1950,11 @@ namespace DapUp
             foreach (string s in shaders)
             {
                 shader = Shader.Find(s);
-                if (shader != null) { if (!_shaderLogged) { MelonLoader.MelonLogger.Msg("DapUp VFX shader: " + s); _shaderLogged = true; } break; }
+                if (shader != null) { if (!_shaderLogged) { MelonLogger.Msg("DapUp VFX shader: " + s); _shaderLogged = true; } break; }
             }
             if (shader == null)
             {
-                if (!_shaderLogged) { MelonLoader.MelonLogger.Warning("DapUp: no usable particle shader found, VFX will be invisible"); _shaderLogged = true; }
+                if (!_shaderLogged) { MelonLogger.Warning("DapUp: no usable particle shader found, VFX will be invisible"); _shaderLogged = true; }
                 _shaderProblem = "no usable shader found: effects will be invisible";
                 return null; // effects without a material are skipped
             }
