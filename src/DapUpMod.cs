@@ -1149,8 +1149,6 @@ namespace DapUp
 
         // --- Romantic music -------------------------------------------------
 
-        AudioSource _audio;
-
         /// <summary>
         /// True when the hand holds any part of that player's rig.
         /// </summary>
