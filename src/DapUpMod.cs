@@ -482,10 +482,7 @@ namespace DapUp
                 MakePart(t, PrimitiveType.Cube, new Vector3(0.022f, 0.032f, 0.01f), skin).transform.localPosition = new Vector3(0.013f * side, -0.036f, 0.119f);
             }
             MakePart(t, PrimitiveType.Sphere, new Vector3(0.2f, 0.12f, 0.2f), new Color(0.9f, 0.2f, 0.2f)).transform.localPosition = new Vector3(0f, 0.115f, 0f);
-            GameObject cuff = MakePart(t, PrimitiveType.Sphere, new Vector3(0.2f, 0.12f, 0.2f), new Color(1f, 0.85f, 0.2f));
-            cuff.transform.localPosition = new Vector3(0f, 0.115f, 0f);
-            cuff.transform.localScale = new Vector3(0.205f, 0.115f, 0.1f);
-            cuff.transform.localPosition = new Vector3(0f, 0.115f, 0.03f);
+            MakePart(t, PrimitiveType.Sphere, new Vector3(0.205f, 0.115f, 0.1f), new Color(1f, 0.85f, 0.2f)).transform.localPosition = new Vector3(0f, 0.115f, 0.03f); // cuff
             MakePart(t, PrimitiveType.Cylinder, new Vector3(0.2f, 0.012f, 0.2f), new Color(0.3f, 0.85f, 0.55f)).transform.localPosition = new Vector3(0f, 0.085f, 0f);
             MakePart(t, PrimitiveType.Cylinder, new Vector3(0.012f, 0.025f, 0.012f), face).transform.localPosition = new Vector3(0f, 0.19f, 0f);
 
