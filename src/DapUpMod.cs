@@ -1505,7 +1505,7 @@ namespace DapUp
             OnHit(mine.position, mine, mineIsLeft, localRig, kind, power, perfect, playerId);
         }
 
-        readonly Dictionary<int, (int, float)> _combos = new Dictionary<int, (int, float)>();
+        readonly Dictionary<int, (int count, float time)> _combos = new Dictionary<int, (int count, float time)>();
 
         /// <summary>
         /// The combo is counted per player and only for accepted hits. Mega is rolled here, so the
@@ -1515,7 +1515,7 @@ namespace DapUp
         {
             // Hits with the same person one after another within a few seconds build a combo.
             int combo = 1;
-            if (_combos.TryGetValue(playerId, out (int, float) prev) && Time.time - prev.Item2 < ComboWindow) combo = prev.Item1 + 1;
+            if (_combos.TryGetValue(playerId, out (int count, float time) prev) && Time.time - prev.time < ComboWindow) combo = prev.count + 1;
             _combos[playerId] = (combo, Time.time);
 
             // Now and then a dap becomes a mega dap.
@@ -2018,11 +2018,11 @@ namespace DapUp
         /// </summary>
         static Texture2D GetTextTexture(string s, out float aspect)
         {
-            int charsWide = s.Length * 6 - 1 + 2, charsHigh = 9; // 5x7 glyphs, 1 space between, 1 margin
-            aspect = (float)charsWide / charsHigh;
+            int cellsWide = s.Length * 6 - 1 + 2, cellsHigh = 9; // 5x7 glyphs, 1 space between, 1 margin
+            aspect = (float)cellsWide / cellsHigh;
             if (_textTex.TryGetValue(s, out Texture2D cached)) return cached;
 
-            bool[,] on = new bool[charsWide, charsHigh];
+            bool[,] on = new bool[cellsWide, cellsHigh];
             for (int i = 0; i < s.Length; i++)
                 if (Glyphs.TryGetValue(s[i], out string[] g))
                     for (int row = 0; row < 7; row++)
@@ -2031,7 +2031,7 @@ namespace DapUp
 
             // 4x4 pixels per cell.
             const int block = 4;
-            int w = charsWide * block, h = charsHigh * block;
+            int w = cellsWide * block, h = cellsHigh * block;
             Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Point;
@@ -2049,7 +2049,7 @@ namespace DapUp
                             for (int dx = -1; dx <= 1 && !edge; dx++)
                             {
                                 int nx = cx + dx, ny = cy + dy;
-                                if (nx >= 0 && ny >= 0 && nx < charsWide && ny < charsHigh && on[nx, ny]) edge = true;
+                                if (nx >= 0 && ny >= 0 && nx < cellsWide && ny < cellsHigh && on[nx, ny]) edge = true;
                             }
                         if (edge) c = new Color(0, 0, 0, 1); // black outline, for contrast on any background
                     }
@@ -2182,7 +2182,7 @@ namespace DapUp
         {
             // Caps live effects at about 300. New pieces beyond that are silently dropped.
             if (_fx.Count > 300) return;
-            float aspect0 = 1f; Material m = kind == KDie ? GetDieAtlasMaterial() : kind == KText ? GetTextMaterial(text ?? "", out aspect0) : GetBaseMaterial(TextureFor(kind));
+            float aspect = 1f; Material m = kind == KDie ? GetDieAtlasMaterial() : kind == KText ? GetTextMaterial(text ?? "", out aspect) : GetBaseMaterial(TextureFor(kind));
             if (m == null) return;
             GameObject go = new GameObject("DapUpFx");
             go.transform.position = pos;
@@ -2206,7 +2206,7 @@ namespace DapUp
             if (kind == KText && inst.mainTexture == null) { inst.mainTexture = GetTextTexture(text ?? "", out float _); }
             mr.material = inst;
             // t0 includes the delay. UpdateFx hides the piece until then.
-            Fx f = new Fx { go = go, mat = inst, kind = kind, t0 = Time.time + delay, dur = dur, pos = pos, dir = dir, size = size, width = width, dist = dist, col = col, peak = peak, gravity = gravity, angle = angle, spin = spin, aspect = aspect0, follow = follow };
+            Fx f = new Fx { go = go, mat = inst, kind = kind, t0 = Time.time + delay, dur = dur, pos = pos, dir = dir, size = size, width = width, dist = dist, col = col, peak = peak, gravity = gravity, angle = angle, spin = spin, aspect = aspect, follow = follow };
             if (kind == KDie)
             {
                 f.mesh = die; f.vel = vel; f.curPos = pos;
