@@ -2391,19 +2391,19 @@ namespace DapUp
                 }
                 Transform t = f.go.transform;
                 if (raw < 0f) { t.localScale = Vector3.zero; continue; }
-                float pb = 1f - (1f - raw) * (1f - raw); // easeOutQuad
+                float eased = 1f - (1f - raw) * (1f - raw); // easeOutQuad
                 // Pieces are billboards turned to face the main camera.
                 Quaternion face = cam.transform.rotation;
                 if (f.kind == KRing)
                 {
-                    float s = Mathf.Lerp(0.05f, f.size, pb);
+                    float s = Mathf.Lerp(0.05f, f.size, eased);
                     t.position = f.pos; t.rotation = face; t.localScale = new Vector3(s, s, 1f);
                     float v = Mathf.Pow(1f - raw, 1.5f);
                     f.mat.color = new Color(f.col.r, f.col.g, f.col.b, v * f.peak);
                 }
                 else if (f.kind == KFlash)
                 {
-                    float s = Mathf.Lerp(f.size * 0.6f, f.size, pb);
+                    float s = Mathf.Lerp(f.size * 0.6f, f.size, eased);
                     t.position = f.follow != null ? f.follow.position : f.pos; t.rotation = face; t.localScale = new Vector3(s, s, 1f);
                     float v = 1f - raw;
                     f.mat.color = new Color(f.col.r, f.col.g, f.col.b, v * f.peak);
@@ -2412,7 +2412,7 @@ namespace DapUp
                 {
                     // The streak moves along its direction with ease-out and drops on a quadratic
                     // path.
-                    t.position = f.pos + f.dir * (f.dist * pb) + Vector3.down * (f.gravity * raw * raw);
+                    t.position = f.pos + f.dir * (f.dist * eased) + Vector3.down * (f.gravity * raw * raw);
                     Vector3 local = Quaternion.Inverse(face) * f.dir;
                     float delta = Mathf.Atan2(local.y, local.x) * Mathf.Rad2Deg;
                     t.rotation = face * Quaternion.Euler(0f, 0f, delta);
@@ -2422,7 +2422,7 @@ namespace DapUp
                 }
                 else if (f.kind == KRay)
                 {
-                    float l = Mathf.Lerp(f.size * 0.4f, f.size, pb);
+                    float l = Mathf.Lerp(f.size * 0.4f, f.size, eased);
                     float a = f.angle * Mathf.Deg2Rad;
                     Vector3 localOff = face * new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f) * (0.02f + l * 0.5f);
                     t.position = f.pos + localOff;
@@ -2433,7 +2433,7 @@ namespace DapUp
                 }
                 else if (f.kind == KDrop)
                 {
-                    t.position = f.pos + f.dir * (f.dist * pb) + Vector3.down * (f.gravity * raw * raw);
+                    t.position = f.pos + f.dir * (f.dist * eased) + Vector3.down * (f.gravity * raw * raw);
                     t.rotation = face;
                     float s = f.size * (1f - 0.5f * raw);
                     t.localScale = new Vector3(s, s, 1f);
@@ -2495,7 +2495,7 @@ namespace DapUp
                 else if (f.kind == KLips)
                 {
                     Vector3 right = face * Vector3.right;
-                    t.position = f.pos + f.dir * (f.dist * pb) + Vector3.up * (0.1f * pb + Mathf.Sin(raw * 9f) * 0.03f) + right * (Mathf.Sin(f.angle + raw * 6f) * 0.03f);
+                    t.position = f.pos + f.dir * (f.dist * eased) + Vector3.up * (0.1f * eased + Mathf.Sin(raw * 9f) * 0.03f) + right * (Mathf.Sin(f.angle + raw * 6f) * 0.03f);
                     t.rotation = face * Quaternion.Euler(0f, 0f, Mathf.Sin(f.angle + raw * 5f) * 10f);
                     // Pops in a little past full size, then settles.
                     float pop = Mathf.Min(1f, raw * 8f) * (1f + 0.1f * Mathf.Sin(raw * 20f));
@@ -2506,7 +2506,7 @@ namespace DapUp
                 else if (f.kind == KHeart)
                 {
                     Vector3 right = face * Vector3.right;
-                    Vector3 along = f.dir != default ? f.dir * (f.dist * pb) + Vector3.up * (0.12f * pb) : Vector3.up * (f.dist * pb);
+                    Vector3 along = f.dir != default ? f.dir * (f.dist * eased) + Vector3.up * (0.12f * eased) : Vector3.up * (f.dist * eased);
                     t.position = f.pos + along + right * (Mathf.Sin(f.angle + raw * 5f) * f.spin);
                     t.rotation = face * Quaternion.Euler(0f, 0f, Mathf.Sin(f.angle + raw * 4f) * 12f);
                     // Pops out, then settles into a slow wobble, and is still visible all the way at the end.
@@ -2520,7 +2520,7 @@ namespace DapUp
                 {
                     // Pops in fast, drifts up a touch, fades off near the end.
                     float pop = Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(raw * 6f));
-                    t.position = f.pos + Vector3.up * (0.22f * pb);
+                    t.position = f.pos + Vector3.up * (0.22f * eased);
                     t.rotation = face;
                     t.localScale = new Vector3(f.size * f.aspect * pop, f.size * pop, 1f);
                     float v = Mathf.Clamp01((1f - raw) / 0.4f);
@@ -2528,7 +2528,7 @@ namespace DapUp
                 }
                 else
                 {
-                    t.position = f.pos + f.dir * (f.dist * pb);
+                    t.position = f.pos + f.dir * (f.dist * eased);
                     t.rotation = face * Quaternion.Euler(0f, 0f, f.angle + f.spin * raw);
                     // The size follows a sine that rises to the middle of the life and falls back
                     // to zero at the end.
